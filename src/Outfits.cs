@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace SkinCopy
 {
@@ -100,5 +102,129 @@ namespace SkinCopy
         public string SameLookKey => _sameLookKey ?? (_sameLookKey = string.Join(",", Cosmetics.OrderBy(c => c)) + "|" + string.Join(",", Colors));
         /// <summary>The piece numbers and the colour numbers, in saved order.</summary>
         public string LookKey => _lookKey ?? (_lookKey = string.Join(",", Cosmetics) + "|" + string.Join(",", Colors));
+    }
+
+    /// <summary>
+    /// The saved outfits, kept in Storage.OutfitsFile as plain text, one tab-separated line for
+    /// each outfit, piece and colour, so the names and files OutfitCheck needs survive a restart.
+    /// </summary>
+    internal static class Outfits
+    {
+        /// <summary>The name field's limit, and so the longest stored name.</summary>
+        private const int MaxName = 30;
+
+        public static readonly List<Outfit> List = new List<Outfit>();
+
+        /// <summary>
+        /// Set when the file exists but could not be read. Save then writes nothing, so the
+        /// outfits in the file are never overwritten by an empty or partial list.
+        /// </summary>
+        public static bool ReadFailed { get; private set; }
+
+        /// <summary>
+        /// Reads the file. The outfits stay unchecked until OutfitCheck has matched them with the
+        /// game's current cosmetic list, since the game may have renumbered its pieces.
+        /// </summary>
+        public static void Load()
+        {
+            List.Clear();
+            ReadFailed = false;
+            if (!File.Exists(Storage.OutfitsFile)) return;
+            try
+            {
+                Outfit o = null;
+                foreach (var line in File.ReadAllLines(Storage.OutfitsFile))
+                {
+                    if (line.Length == 0 || line[0] == '#') continue;
+                    var f = line.Split('\t').Select(Unescape).ToArray();
+                    switch (f[0])
+                    {
+                        case "outfit":
+                            o = new Outfit { Name = f[1], Pieces = new List<StoredPiece>(), ColorInfo = new List<StoredColor>(), Checked = false };
+                            List.Add(o);
+                            break;
+                        case "piece":
+                            o.Pieces.Add(new StoredPiece { Number = int.Parse(f[1], CultureInfo.InvariantCulture), Name = f[2], File = f[3], Type = f[4] });
+                            break;
+                        case "color":
+                            o.ColorInfo.Add(new StoredColor { Number = int.Parse(f[1], CultureInfo.InvariantCulture), Name = f[2], Rgb = f[3], Slot = f[4] });
+                            break;
+                        default:
+                            throw new FormatException("unknown line \"" + line + "\"");
+                    }
+                }
+                foreach (var x in List) x.SetLook(x.Pieces.Select(p => p.Number).ToList(), x.ColorInfo.Select(c => c.Number).ToArray());
+                Plugin.Log.LogInfo($"Loaded {List.Count} saved outfit(s).");
+            }
+            catch (Exception e)
+            {
+                List.Clear();
+                ReadFailed = true;
+                Plugin.Log.LogError($"Your saved outfits could not be loaded from {Storage.OutfitsFile}, nothing will be overwritten: {e.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Writes every outfit to a temporary file first and then puts it in place, keeping the
+        /// previous file as Storage.OutfitsBackup, so a failed write never leaves half a file.
+        /// </summary>
+        public static bool Save()
+        {
+            if (ReadFailed) return false;
+            try
+            {
+                Directory.CreateDirectory(Storage.Folder);
+                var sb = new StringBuilder("# SkinCopy saved outfits\n");
+                foreach (var o in List)
+                {
+                    Line(sb, "outfit", o.Name);
+                    foreach (var p in o.Pieces ?? o.Cosmetics.Select(n => new StoredPiece { Number = n }).ToList())
+                        Line(sb, "piece", p.Number.ToString(CultureInfo.InvariantCulture), p.Name, p.File, p.Type);
+                    foreach (var c in o.ColorInfo ?? o.Colors.Select(n => new StoredColor { Number = n }).ToList())
+                        Line(sb, "color", c.Number.ToString(CultureInfo.InvariantCulture), c.Name, c.Rgb, c.Slot);
+                }
+                File.WriteAllText(Storage.OutfitsTemp, sb.ToString());
+                if (File.Exists(Storage.OutfitsFile)) File.Replace(Storage.OutfitsTemp, Storage.OutfitsFile, Storage.OutfitsBackup);
+                else File.Move(Storage.OutfitsTemp, Storage.OutfitsFile);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogError("Saving the outfits failed: " + e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A typed name as it is stored: trimmed, without line breaks or other control
+        /// characters, and at most as long as the name field allows.
+        /// </summary>
+        public static string Clean(string name)
+        {
+            var s = new string((name ?? "").Where(c => !char.IsControl(c)).ToArray()).Trim();
+            if (s.Length <= MaxName) return s;
+            // A cut right after a high surrogate would leave half a character.
+            var cut = char.IsHighSurrogate(s[MaxName - 1]) ? MaxName - 1 : MaxName;
+            return s.Substring(0, cut).TrimEnd();
+        }
+
+        /// <summary>Piece and colour names come from the game, so a tab or line break in them is escaped.</summary>
+        private static void Line(StringBuilder sb, params string[] fields) =>
+            sb.Append(string.Join("\t", fields.Select(Escape))).Append('\n');
+
+        private static string Escape(string s) =>
+            (s ?? "").Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r");
+
+        private static string Unescape(string s)
+        {
+            var sb = new StringBuilder(s.Length);
+            for (var i = 0; i < s.Length; i++)
+            {
+                if (s[i] != '\\' || i + 1 == s.Length) { sb.Append(s[i]); continue; }
+                var c = s[++i];
+                sb.Append(c == 't' ? '\t' : c == 'n' ? '\n' : c == 'r' ? '\r' : c);
+            }
+            return sb.ToString();
+        }
     }
 }
