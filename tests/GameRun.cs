@@ -57,14 +57,26 @@ namespace SkinCopy.Tests
             return output + err.Result;
         }
 
-        /// <summary>The lines a command printed, up to the next command.</summary>
-        public static string After(string output, string command)
+        /// <summary>What each run of a command printed, up to the next command.</summary>
+        public static string[] Blocks(string output, string command) =>
+            output.Split("\n> ").Where(b => b.Split('\n')[0] == command)
+                .Select(b => b.Substring(command.Length)).ToArray();
+
+        /// <summary>What the last run of a command printed.</summary>
+        public static string After(string output, string command) => Blocks(output, command).Last();
+
+        /// <summary>Writes the outfits file before the start, as an earlier start would have left it.</summary>
+        public void WriteOutfits(string text)
         {
-            var i = output.LastIndexOf("> " + command + "\n", StringComparison.Ordinal);
-            if (i < 0) throw new ArgumentException("not run: " + command);
-            var rest = output.Substring(i + command.Length + 3);
-            var next = rest.IndexOf("\n> ", StringComparison.Ordinal);
-            return next < 0 ? rest : rest.Substring(0, next + 1);
+            Directory.CreateDirectory(Files);
+            File.WriteAllText(OutfitsFile, text);
+        }
+
+        /// <summary>Writes the plugin's .cfg before the start, as a user would edit it.</summary>
+        public void WriteCfg(string lines)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Cfg));
+            File.WriteAllText(Cfg, "[General]\n" + lines);
         }
 
         /// <summary>The lines of a print that show an item with this text.</summary>

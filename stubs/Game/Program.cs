@@ -252,6 +252,8 @@ public static class Program
         var you = new Player { ActorNumber = 1, UserId = "76561190000000001" };
         PhotonNetwork.LocalPlayer = PhotonNetwork.MasterClient = you;
         Avatar("You", you, true);
+        // The game dresses you and the menu character from its save when the menu comes up.
+        MetaManager.instance.CosmeticPlayerUpdateLocal(true, false);
     }
 
     /// <summary>The menu character: cosmetics, visuals with the head's attach points, the parts that animate it, and its camera.</summary>
