@@ -30,20 +30,20 @@ namespace SkinCopy.Tests
         {
             var run = new GameRun();
             run.WriteOutfits("outfit\tMix\n" +
-                "piece\t0\tCap\tcap_a\tHead\npiece\t1\tMask\tmask_b\tFace\npiece\t5\tScarf\tscarf_c\tBody\n" +
+                "piece\t0\tCap\tcap_a\tHead\npiece\t1\tMask\tmask_b\tFace\npiece\t5\tScarf\tscarf_c\tBody\npiece\t99\tCape\tcape_x\tLegs\n" +
                 "color\t0\tCrimson\tDC143C\tHead\ncolor\t1\tTeal\t008080\tFace\ncolor\t9\tGone\t\tBody\n");
             var output = run.Play(
                 "cosmetic Helmet | helmet | Head\ncosmetic Goggles | goggles | Face\ncosmetic Vest | vest | Body\n" +
                 "cosmetic Cap Deluxe | cap_a | Head\ncosmetic Mask Two | mask_b | Body\ncosmetic Boots | boots | Legs\n" +
-                "cosmetic Scarf | scarf_c | Body\ncosmetic Scarf | scarf_c | Body\n" +
+                "cosmetic Scarf | scarf_c | Body\ncosmetic Scarf | scarf_c | Body\ncosmetic Cape A | cape_x | Legs\ncosmetic Cape B | cape_x | Body\n" +
                 "color White | FFFFFF\ncolor Navy | 000080\ncolor Crimson | DC143C\ncolor Cyan | 00FFFF\n" +
-                "unlocked all\ncolors 3 3 3 3 3\nwait 1\npress F8\nclick Saved outfits\nclick Wear\nequipped\nprint\n");
+                "unlocked all\ncolors 3 3 3 3 3\nwait 1\ncolors 0 0 0 0 0\npress F8\nclick Saved outfits\nclick Wear\nequipped\nprint\n");
             var equipped = GameRun.After(output, "equipped");
             Assert.Contains("pieces: 3 Cap Deluxe\n", equipped);
-            Assert.Contains("colours: 2 Crimson, 1 Navy, 3 Cyan, 3 Cyan, 3 Cyan", equipped);
-            Assert.Contains("\"1 pieces · 2 missing\"", GameRun.After(output, "print"));
+            Assert.Contains("colours: 2 Crimson, 1 Navy, 0 White, 0 White, 0 White", equipped);
+            Assert.Contains("\"1 pieces · 3 missing\"", GameRun.After(output, "print"));
             var file = File.ReadAllText(run.OutfitsFile);
-            Assert.Contains("piece\t3\tCap Deluxe\tcap_a\tHead\npiece\t1\tMask\tmask_b\tFace\npiece\t5\tScarf\tscarf_c\tBody\n", file);
+            Assert.Contains("piece\t3\tCap Deluxe\tcap_a\tHead\npiece\t1\tMask\tmask_b\tFace\npiece\t5\tScarf\tscarf_c\tBody\npiece\t99\tCape\tcape_x\tLegs\n", file);
             Assert.Contains("color\t2\tCrimson\tDC143C\tHead\ncolor\t1\tTeal\t008080\tFace\ncolor\t9\tGone\t\tBody\n", file);
         }
 

@@ -46,9 +46,10 @@ namespace SkinCopy.Tests
             var run = new GameRun();
             run.WriteCfg("Delete hold time = 0\n");
             run.Play(GameRun.Shop + SaveOne + "click Save current outfit\nwait 2\n");
-            Assert.Single(Directory.GetFiles(Icons(run), "*.png"));
+            var png = Assert.Single(Directory.GetFiles(Icons(run), "*.png"));
+            var written = File.GetLastWriteTimeUtc(png);
             run.Play(GameRun.Shop + "wait 1\npress F8\nclick Saved outfits\nclick × #1\n");
-            Assert.Single(Directory.GetFiles(Icons(run), "*.png"));
+            Assert.Equal(written, File.GetLastWriteTimeUtc(Assert.Single(Directory.GetFiles(Icons(run), "*.png"))));
             run.Play(GameRun.Shop + "wait 1\npress F8\nclick Saved outfits\nclick × #1\n");
             Assert.Empty(Directory.GetFiles(Icons(run), "*.png"));
         }

@@ -116,19 +116,27 @@ namespace SkinCopy.Tests
             Assert.Equal(new[] { "B", "C" }, Names(GameRun.After(output, "print")));
         }
 
-        /// <summary>Job 9: dragging a row's grip shows and saves the new order; a drop on its own slot moves nothing.</summary>
+        /// <summary>Job 9: dragging a row's grip shows and saves the new order.</summary>
         [Fact]
         public void ReordersOutfits()
         {
             var run = new GameRun();
             run.WriteOutfits(Three);
-            var output = run.Play(GameRun.Shop + OpenOutfits + "down 16x22 #1\nmove C\nup C\nprint\n" +
-                "down 16x22 #2\nmove A\nup A\nprint\n");
-            var prints = GameRun.Blocks(output, "print");
-            Assert.Equal(new[] { "B", "A", "C" }, Names(prints[0]));
-            Assert.Equal(new[] { "B", "A", "C" }, Names(prints[1]));
+            var output = run.Play(GameRun.Shop + OpenOutfits + "down 16x22 #1\nmove C\nup C\nprint\n");
+            Assert.Equal(new[] { "B", "A", "C" }, Names(GameRun.After(output, "print")));
             var file = File.ReadAllText(run.OutfitsFile);
             Assert.True(file.IndexOf("outfit\tB") < file.IndexOf("outfit\tA") && file.IndexOf("outfit\tA") < file.IndexOf("outfit\tC"));
+        }
+
+        /// <summary>A row dropped on its own slot or the one below it moves nothing and saves nothing.</summary>
+        [Fact]
+        public void DropOnItsOwnSlotMovesNothing()
+        {
+            var run = new GameRun();
+            run.WriteOutfits(Three);
+            var output = run.Play(GameRun.Shop + OpenOutfits + "down 16x22 #2\nmove B\nup B\nprint\n");
+            Assert.Equal(new[] { "A", "B", "C" }, Names(GameRun.After(output, "print")));
+            Assert.False(File.Exists(Path.Combine(run.Files, "outfits.bak")));
         }
 
         /// <summary>Job 10: a new start lists the outfits saved in the one before.</summary>
