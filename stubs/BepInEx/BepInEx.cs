@@ -31,8 +31,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -40,7 +38,6 @@ namespace BepInEx
         /// <summary>The game's folder.</summary>
         public static string GameRootPath { get; internal set; }
         public static string ConfigPath => Path.Combine(GameRootPath, "BepInEx", "config");
-        public static string PluginPath { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -68,7 +65,6 @@ namespace BepInEx.Bootstrap
         public static void Start(string gameRoot, string pluginPath)
         {
             Paths.GameRootPath = gameRoot;
-            Paths.PluginPath = pluginPath;
             Log.LogMessage("Chainloader started");
             var found = new List<(Type, PluginInfo)>();
             if (Directory.Exists(pluginPath))
@@ -80,7 +76,7 @@ namespace BepInEx.Bootstrap
                         {
                             var meta = type.GetCustomAttribute<BepInPlugin>();
                             if (meta == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
-                            var info = new PluginInfo { Metadata = meta, Location = dll };
+                            var info = new PluginInfo { Metadata = meta };
                             PluginInfos[meta.GUID] = info;
                             found.Add((type, info));
                         }
@@ -92,7 +88,7 @@ namespace BepInEx.Bootstrap
             foreach (var (type, info) in found)
             {
                 Log.LogInfo($"Loading [{info.Metadata.Name} {info.Metadata.Version}]");
-                try { info.Instance = (BaseUnityPlugin)manager.AddComponent(type); }
+                try { manager.AddComponent(type); }
                 catch (Exception e) { Log.LogError($"Error loading [{info.Metadata.Name}]: {e}"); }
             }
             Log.LogMessage("Chainloader startup complete");

@@ -21,7 +21,6 @@ namespace UnityEngine
         public bool shift, control, alt, command;
         internal Vector2 screenMouse;
 
-        public Event() { screenMouse = Input.MouseScreen; }
         public Event(EventType type, Vector2 screenMouse) { this.type = rawType = type; this.screenMouse = screenMouse; }
 
         /// <summary>Relative to the current window, group or scroll view.</summary>
@@ -35,7 +34,6 @@ namespace UnityEngine
 
         internal void FillModifiers()
         {
-            if (rawType == 0 && type != 0) rawType = type;
             shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
             alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.AltGr);

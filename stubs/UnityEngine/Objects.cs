@@ -89,7 +89,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
@@ -179,7 +178,6 @@ namespace UnityEngine
         public Transform parent => _parent;
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
 
         public Vector3 position
         {
