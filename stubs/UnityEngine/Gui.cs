@@ -1,7 +1,8 @@
 // Stand-in for the engine's immediate-mode GUI: the engine itself can't be had here. The layout is
 // plain: each control is placed after the one before it in its group (down in a vertical group,
-// right in a horizontal one), sized by its Width/Height options or its style; FlexibleSpace takes
-// no room and a scroll view is as tall as its content. Coordinates inside a window, a group or a
+// right in a horizontal one), sized by its Width/Height options or its style; a group inside a
+// vertical group takes its width; FlexibleSpace takes no room and a scroll view is as tall as its
+// content. Coordinates inside a window, a group or a
 // scroll view are relative to it. Each Repaint records what it drew (Engine.LastRepaint).
 using System;
 using System.Collections.Generic;
@@ -351,10 +352,10 @@ namespace UnityEngine
             var height = (g.Horizontal ? across : along) + g.Padding.vertical;
             width = Option(g.Options, "width") ?? width;
             height = Option(g.Options, "height") ?? height;
-            if (Groups.Count == 0) { _last = new Rect(g.Rect.x, g.Rect.y, width, height); return; }
+            _last = new Rect(g.Rect.x, g.Rect.y, width, height);
+            if (Groups.Count == 0) return;
             var p = Groups.Peek();
             var m = g.Margin;
-            _last = new Rect(g.Rect.x, g.Rect.y, width, height);
             if (p.Horizontal) { p.Cursor += width + m.horizontal; p.Extent = Mathf.Max(p.Extent, height + m.vertical); }
             else { p.Cursor += height + m.vertical; p.Extent = Mathf.Max(p.Extent, width + m.horizontal); }
         }
