@@ -27,7 +27,6 @@ namespace UnityEngine
         public static List<Drawn> LastRepaint { get; private set; } = new List<Drawn>();
         internal static List<Drawn> Drawing;
         internal static float Now;
-        internal static int FrameCount;
 
         static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -83,7 +82,6 @@ namespace UnityEngine
         /// <summary>One frame: Start, Update, LateUpdate, then OnGUI for each input event and for Layout and Repaint, then the destroys.</summary>
         public static void Frame()
         {
-            FrameCount++;
             Now += FrameTime;
             var events = Pending.ToList();
             Pending.Clear();
