@@ -136,6 +136,7 @@ public static class Program
                 Console.WriteLine("  colours: " + string.Join(", ", meta.colorsEquipped.Select(i => i >= 0 && i < meta.colors.Count ? $"{i} {meta.colors[i].colorName}" : i.ToString())));
                 return;
             case "unlock-cursor": CursorManager.instance.Unlock(); return;
+            case "textures": Console.WriteLine("  textures: " + string.Join(", ", Engine.Textures.Select(t => $"{t.width}x{t.height}"))); return;
             default: throw new ArgumentException("unknown command: " + cmd);
         }
         Frame();

@@ -21,6 +21,8 @@ namespace UnityEngine
         public const float FrameTime = 1f / 60f;
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<Object> PendingDestroy = new List<Object>();
+        /// <summary>The textures made and not yet destroyed, as the engine's memory holds them.</summary>
+        public static readonly List<Texture> Textures = new List<Texture>();
         /// <summary>The input events of the next frame.</summary>
         public static readonly List<Event> Pending = new List<Event>();
         /// <summary>What the last Repaint drew, in order.</summary>
@@ -71,6 +73,7 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && mb.awoken) Send(mb, "OnDestroy");
                 c.gameObject.components.Remove(c);
             }
+            else if (obj is Texture t) Textures.Remove(t);
             obj.destroyed = true;
         }
 

@@ -16,6 +16,8 @@ namespace UnityEngine
         /// <summary>Row 0 is the bottom row, as in the engine.</summary>
         internal Color32[] Pixels = Array.Empty<Color32>();
 
+        protected Texture() => Engine.Textures.Add(this);
+
         internal void Resize(int w, int h) { width = w; height = h; Pixels = new Color32[w * h]; }
     }
 
