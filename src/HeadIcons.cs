@@ -265,10 +265,11 @@ internal static class HeadIcons
     static Texture2D? LoadFromDisk(string key)
     {
         var hash = HashOf(key);
+        Texture2D? tex = null;
         try
         {
             // The 2×2 size is replaced by LoadImage with the size of the png.
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
+            tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
             if (tex.LoadImage(File.ReadAllBytes(FileOf(hash)), false))
             {
                 Pictures[key] = tex;
@@ -277,7 +278,7 @@ internal static class HeadIcons
             // A file that does not decode is treated like a missing one.
             UnityEngine.Object.Destroy(tex);
         }
-        catch (Exception e) { Plugin.Log.LogWarning("Head pictures: could not load a picture: " + e.Message); }
+        catch (Exception e) { if (tex != null) UnityEngine.Object.Destroy(tex); Plugin.Log.LogWarning("Head pictures: could not load a picture: " + e.Message); }
         OnDisk.Remove(hash); // so the picture is made again, as if the file had been deleted
         TryDelete(FileOf(hash));
         return null;

@@ -24,6 +24,13 @@ namespace SkinCopy.Tests
 
             output = run.Play(GameRun.Shop + "menu-character off\nwait 1\npress F8\nclick Saved outfits\nwait 1\nprint\n");
             Assert.Contains("texture \"128x128\"", GameRun.After(output, "print"));
+
+            // A picture file that can no longer be read leaves no texture behind for it.
+            File.Delete(png);
+            File.CreateSymbolicLink(png, Path.Combine(run.Dir, "gone.png"));
+            output = run.Play(GameRun.Shop + "wait 1\npress F8\nclick Saved outfits\nwait 2\ntextures\n");
+            Assert.Contains("could not load a picture", output);
+            Assert.DoesNotContain("2x2", GameRun.After(output, "textures").Split(new[] { ' ', ',', '\n' }));
         }
 
         /// <summary>A new game version deletes every picture; one that cannot be made shows "?".</summary>
