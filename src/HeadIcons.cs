@@ -25,7 +25,7 @@ namespace SkinCopy;
 /// </remarks>
 internal static class HeadIcons
 {
-    const System.Reflection.BindingFlags All = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
+    const BindingFlags All = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
     const BindingFlags AllStatic = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
 
     /// <summary>
@@ -546,11 +546,11 @@ internal static class HeadIcons
         _pamType = AccessTools.TypeByName("PlayerAvatarMenu");
         _pcType = AccessTools.TypeByName("PlayerCosmetics");
         _pavType = AccessTools.TypeByName("PlayerAvatarVisuals");
-        _pamWorld = _pamType.GetField("worldAvatar", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-        _pamCameraAndStuff = _pamType.GetField("cameraAndStuff", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-        _pcFirstSetup = _pcType.GetField("firstSetup", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-        _neck = _pavType?.GetField("attachNeck", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-        _headTop = _pavType?.GetField("attachPointTopHeadMiddle", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+        _pamWorld = _pamType.GetField("worldAvatar", All);
+        _pamCameraAndStuff = _pamType.GetField("cameraAndStuff", All);
+        _pcFirstSetup = _pcType.GetField("firstSetup", All);
+        _neck = _pavType?.GetField("attachNeck", All);
+        _headTop = _pavType?.GetField("attachPointTopHeadMiddle", All);
         _setupCosmetics = AccessTools.Method(_pcType, "SetupCosmeticsLogic");
         _setupColors = AccessTools.Method(_pcType, "SetupColorsLogic");
         _getRealAvatar = _pavType != null ? AccessTools.Method(_pavType, "MenuAvatarGetRealAvatar") : null;
@@ -567,7 +567,7 @@ internal static class HeadIcons
     {
         var mm = AccessTools.TypeByName("MenuManager")!;
         var inst = mm.GetField("instance", AllStatic)?.GetValue(null);
-        var pages = mm.GetField("menuPages", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(inst) as System.Collections.IList;
+        var pages = mm.GetField("menuPages", All)?.GetValue(inst) as System.Collections.IList;
         if (pages == null) return null;
         Component? best = null;
         var bestPri = int.MaxValue;
@@ -590,7 +590,7 @@ internal static class HeadIcons
         return best;
     }
 
-    static bool IsFlag(Component c, string field) => _pamType!.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(c) is true;
+    static bool IsFlag(Component c, string field) => _pamType!.GetField(field, All)?.GetValue(c) is true;
 
     /// <summary>Makes one copy of the menu character. Null when the menu's character cannot be found.</summary>
     static Helper? Create(int slot)

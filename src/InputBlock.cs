@@ -12,7 +12,7 @@ namespace SkinCopy
     internal static class InputBlock
     {
         /// <summary>
-        /// Not read by Install, which spells out the same flags inline.
+        /// Only the methods InputManager declares itself, so inherited ones are never patched.
         /// </summary>
         private const BindingFlags All = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
@@ -42,7 +42,7 @@ namespace SkinCopy
             }
             else
             {
-                foreach (var m in im.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                foreach (var m in im.GetMethods(All)
                     .Where(x => Methods.Contains(x.Name)))
                 {
                     string pre;

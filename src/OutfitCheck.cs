@@ -32,8 +32,8 @@ namespace SkinCopy
         /// </summary>
         internal class GameColor { public int Number; public string Name = ""; public Color32 Value; public string Rgb = ""; }
 
-        private const System.Reflection.BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-        private const System.Reflection.BindingFlags AllStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        private const BindingFlags AllStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
 
         private static Item[] _items;
         private static Dictionary<string, List<Item>> _byName;

@@ -56,39 +56,39 @@ namespace SkinCopy
             // Cosmetic type makes InGame, the host check or WornIds fall back. GameDirector,
             // PlayerAvatar, PlayerCosmetics and MetaManager are required.
             var gd = AccessTools.TypeByName("GameDirector");
-            _gdInstance = gd.GetField("instance", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            _gdPlayerList = gd.GetField("PlayerList", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _gdState = gd.GetField("currentState", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            _gdInstance = gd.GetField("instance", AllStatic);
+            _gdPlayerList = gd.GetField("PlayerList", All);
+            _gdState = gd.GetField("currentState", All);
 
             var lg = AccessTools.TypeByName("LevelGenerator");
-            _lgInstance = lg?.GetField("Instance", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            _lgGenerated = lg?.GetField("Generated", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _loadingInstance = AccessTools.TypeByName("LoadingUI")?.GetField("instance", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            _lgInstance = lg?.GetField("Instance", AllStatic);
+            _lgGenerated = lg?.GetField("Generated", All);
+            _loadingInstance = AccessTools.TypeByName("LoadingUI")?.GetField("instance", AllStatic);
 
             var pa = AccessTools.TypeByName("PlayerAvatar");
-            _paCosmetics = pa.GetField("playerCosmetics", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _paName = pa.GetField("playerName", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _paSteamId = pa.GetField("steamID", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _paLocal = pa.GetField("isLocal", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _paPhotonView = pa.GetField("photonView", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            _paCosmetics = pa.GetField("playerCosmetics", All);
+            _paName = pa.GetField("playerName", All);
+            _paSteamId = pa.GetField("steamID", All);
+            _paLocal = pa.GetField("isLocal", All);
+            _paPhotonView = pa.GetField("photonView", All);
 
             var pn = AccessTools.TypeByName("Photon.Pun.PhotonNetwork");
-            _pnCurrentRoom = pn?.GetProperty("CurrentRoom", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            _pnMasterClient = pn?.GetProperty("MasterClient", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            _pnCurrentRoom = pn?.GetProperty("CurrentRoom", AllStatic);
+            _pnMasterClient = pn?.GetProperty("MasterClient", AllStatic);
 
             var pc = AccessTools.TypeByName("PlayerCosmetics");
-            _pcRaw = pc.GetField("cosmeticEquippedRaw", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _pcColors = pc.GetField("colorsEquipped", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _pcFirstSetup = pc.GetField("firstSetup", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _pcSpawned = pc.GetField("cosmeticEquipped", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _cosAsset = AccessTools.TypeByName("Cosmetic")?.GetField("cosmeticAsset", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            _pcRaw = pc.GetField("cosmeticEquippedRaw", All);
+            _pcColors = pc.GetField("colorsEquipped", All);
+            _pcFirstSetup = pc.GetField("firstSetup", All);
+            _pcSpawned = pc.GetField("cosmeticEquipped", All);
+            _cosAsset = AccessTools.TypeByName("Cosmetic")?.GetField("cosmeticAsset", All);
 
             var mm = AccessTools.TypeByName("MetaManager");
-            _mmInstance = mm.GetField("instance", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            _mmEquipped = mm.GetField("cosmeticEquipped", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _mmUnlocks = mm.GetField("cosmeticUnlocks", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _mmColors = mm.GetField("colorsEquipped", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _mmAssets = mm.GetField("cosmeticAssets", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            _mmInstance = mm.GetField("instance", AllStatic);
+            _mmEquipped = mm.GetField("cosmeticEquipped", All);
+            _mmUnlocks = mm.GetField("cosmeticUnlocks", All);
+            _mmColors = mm.GetField("colorsEquipped", All);
+            _mmAssets = mm.GetField("cosmeticAssets", All);
             _mmUpdateLocal = AccessTools.Method(mm, "CosmeticPlayerUpdateLocal", null, null);
             _mmSave = AccessTools.Method(mm, "Save", null, null);
         }
