@@ -446,12 +446,12 @@ namespace SkinCopy
             Styles();
 
             // Zoomfaktor nach der Bildschirmhoehe: 1080 = 1, hoechstens 3
-            float b = Mathf.Clamp(Screen.height / 1080f, 1f, 3f);
+            float scale = Mathf.Clamp(Screen.height / 1080f, 1f, 3f);
             // The scale follows the screen height, from 1080 up, and is clamped to at least 1 and
             // at most 3. Example: 2160 gives 2, and 720 gives 1, so the window is never shrunk.
-            GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(b, b, 1f));
-            var sw = Screen.width / b;
-            var sh = Screen.height / b;
+            GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1f));
+            var sw = Screen.width / scale;
+            var sh = Screen.height / scale;
             // The window is centred horizontally in scaled units. On screens shorter than the
             // window, its top is clamped to 0.
             _rect = new Rect((sw - CurrentWidth) / 2f, Mathf.Max(0, (sh - WinH) / 2f), CurrentWidth, WinH);

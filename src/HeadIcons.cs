@@ -435,7 +435,7 @@ internal static class HeadIcons
         cam.transform.position = look + Vector3.up * height * 0.15f + h.Front * distance;
         cam.transform.LookAt(look + Vector3.up * height * 0.15f);
         var temp = RenderTexture.GetTemporary(Size, Size, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 1);
-        RenderTexture? flip = null;
+        RenderTexture? scaled = null;
         var prev = RenderTexture.active;
         try
         {
@@ -450,9 +450,9 @@ internal static class HeadIcons
             var src = cam.targetTexture != null ? cam.targetTexture : temp;
             if (src.width != Size || src.height != Size)
             {
-                flip = RenderTexture.GetTemporary(Size, Size, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 1);
-                Graphics.Blit(src, flip);
-                src = flip;
+                scaled = RenderTexture.GetTemporary(Size, Size, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 1);
+                Graphics.Blit(src, scaled);
+                src = scaled;
             }
             RenderTexture.active = src;
             var tex = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
@@ -467,7 +467,7 @@ internal static class HeadIcons
             RenderTexture.active = prev;
             cam.targetTexture = null;
             RenderTexture.ReleaseTemporary(temp);
-            if (flip) RenderTexture.ReleaseTemporary(flip);
+            if (scaled) RenderTexture.ReleaseTemporary(scaled);
         }
     }
 

@@ -254,7 +254,7 @@ namespace SkinCopy
             if (p.Name.Length > 0 && _byName.TryGetValue(p.Name, out var n)) foreach (var i in n) add(i);
             if (p.File.Length > 0 && _byFile.TryGetValue(p.File, out var f)) foreach (var i in f) add(i);
             // Renamed a little since the save, but the file/asset name is unique: it is still the same piece.
-            bool fileUnique = p.File.Length > 0 && _byFile.TryGetValue(p.File, out var byFile0) && byFile0.Count == 1;
+            bool fileUnique = p.File.Length > 0 && _byFile.TryGetValue(p.File, out var withFile) && withFile.Count == 1;
             Item best = null;
             int bestScore = -1;
             bool ambiguous = false;

@@ -276,12 +276,12 @@ namespace SkinCopy
                 return $"{s.Name} has not loaded a skin yet.";
             var raw = WornIds(cos);
             // The colour array is passed as read. Wear copies from it and never keeps a reference.
-            var ed = _pcColors.GetValue(cos) as int[];
+            var colors = _pcColors.GetValue(cos) as int[];
             // A null id list gets the same message as a missing cosmetics component, since there
             // is nothing to copy yet.
             if (raw == null) return $"{s.Name} has not loaded a skin yet.";
 
-            var err = Wear(raw, ed, null, out var used, out var skipped);
+            var err = Wear(raw, colors, null, out var used, out var skipped);
             if (err != null) return err;
             Plugin.Log.LogInfo($"Copied skin from {s.Name} ({s.SteamId}): {used} items, {skipped} skipped.");
             return skipped > 0
@@ -316,7 +316,7 @@ namespace SkinCopy
             var equipped = _mmEquipped.GetValue(meta) as List<int>;
             var unlocked = _mmUnlocks.GetValue(meta) as List<int>;
             var assets = _mmAssets.GetValue(meta) as IList;
-            var ed = _mmColors.GetValue(meta) as int[];
+            var equippedColors = _mmColors.GetValue(meta) as int[];
             if (equipped == null || unlocked == null) return "Error: could not read cosmetic data.";
 
             // first time: remember your own skin so it can be put back
@@ -325,7 +325,7 @@ namespace SkinCopy
                 _backupCosmetics = new List<int>(equipped);
                 // This stays null when the game has no colour array. Zuruecksetzen then leaves the
                 // colours untouched.
-                _backupColors = ed != null ? (int[])ed.Clone() : null;
+                _backupColors = equippedColors != null ? (int[])equippedColors.Clone() : null;
             }
 
             // not unlocked or unknown -> out
@@ -341,10 +341,10 @@ namespace SkinCopy
             equipped.AddRange(take);
             // Colours are copied only up to the shorter array. A slot with no keepColor entry, or
             // a null keepColor, takes the requested colour.
-            if (colors != null && ed != null)
-                for (var i = 0; i < Math.Min(colors.Length, ed.Length); i++)
+            if (colors != null && equippedColors != null)
+                for (var i = 0; i < Math.Min(colors.Length, equippedColors.Length); i++)
                     if (keepColor == null || i >= keepColor.Length || !keepColor[i])
-                        ed[i] = colors[i];
+                        equippedColors[i] = colors[i];
             Apply(meta);
             return null;
         }
@@ -356,10 +356,10 @@ namespace SkinCopy
             var meta = _mmInstance?.GetValue(null);
             if (meta == null) return null;
             var equipped = _mmEquipped.GetValue(meta) as List<int>;
-            var ed = _mmColors.GetValue(meta) as int[];
+            var equippedColors = _mmColors.GetValue(meta) as int[];
             if (equipped == null) return null;
             // Distinct keeps first-seen order; only duplicates are removed.
-            var o = new Outfit { Name = name, Cosmetics = equipped.Distinct().ToList(), Colors = ed != null ? (int[])ed.Clone() : new int[0] };
+            var o = new Outfit { Name = name, Cosmetics = equipped.Distinct().ToList(), Colors = equippedColors != null ? (int[])equippedColors.Clone() : new int[0] };
             OutfitCheck.Describe(o);
             return o;
         }
@@ -393,8 +393,8 @@ namespace SkinCopy
                 equipped.Clear();
                 equipped.AddRange(_backupCosmetics);
             }
-            if (_backupColors != null && _mmColors.GetValue(meta) is int[] ed)
-                Array.Copy(_backupColors, ed, Math.Min(_backupColors.Length, ed.Length));
+            if (_backupColors != null && _mmColors.GetValue(meta) is int[] equippedColors)
+                Array.Copy(_backupColors, equippedColors, Math.Min(_backupColors.Length, equippedColors.Length));
             Apply(meta); // fires the account save as well
 
             // Clearing the backup lets the next Wear take a fresh snapshot of whatever is worn
