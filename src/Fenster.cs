@@ -497,13 +497,12 @@ namespace SkinCopy
                 if (_deleteQueued < Outfits.List.Count)
                 {
                     var deleted = Outfits.List[_deleteQueued];
-                    var deletedName = deleted.Name;
                     Outfits.List.RemoveAt(_deleteQueued);
                     // The item leaves the list in memory even if saving fails. In that case only
                     // the status reports the error.
                     var saved = Outfits.Save();
                     HeadIcons.Forget(deleted);
-                    SetStatus(saved ? "Deleted \"" + deletedName + "\"." : SaveError);
+                    SetStatus(saved ? "Deleted \"" + deleted.Name + "\"." : SaveError);
                 }
                 _deleteQueued = -1;
             }

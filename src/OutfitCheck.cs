@@ -194,9 +194,8 @@ namespace SkinCopy
             o.Pieces = pieces;
 
             var colorInfo = o.ColorInfo ?? o.Colors.Select(n => new StoredColor { Number = n }).ToList();
-            var colors = colorInfo;
             // With no saved colours, the outfit gets an empty colour array and no KeepColor.
-            if (colors.Count == 0)
+            if (colorInfo.Count == 0)
             {
                 o.ColorInfo = colorInfo; o.SetLook(cosmetics, Array.Empty<int>()); o.KeepColor = null; o.Missing = missing; o.Checked = true;
                 return fixes;
@@ -206,9 +205,9 @@ namespace SkinCopy
             var newColors = new int[_slots.Length];
             var stillOwn = new bool[_slots.Length];
             for (int i = 0; i < stillOwn.Length; i++) stillOwn[i] = true;
-            for (int k = 0; k < colors.Count; k++)
+            for (int k = 0; k < colorInfo.Count; k++)
             {
-                var c = colors[k];
+                var c = colorInfo[k];
                 // A saved slot name that is no longer in the enum gives -1, and that colour is
                 // skipped.
                 var slot = c.Slot.Length > 0 ? Array.IndexOf(_slots, c.Slot) : k; // old outfits have no saved slot: in list order
@@ -330,7 +329,7 @@ namespace SkinCopy
             return 1;
         }
 
-        static int TakeColor(Outfit o, StoredColor c, GameColor g, String slot)
+        static int TakeColor(Outfit o, StoredColor c, GameColor g, string slot)
         {
             if (c.Number == g.Number && c.Name == g.Name && c.Rgb == g.Rgb && c.Slot == slot) return 0;
             if (c.HasInfo) Plugin.Log.LogDebug($"Outfit \"{o.Name}\": color {c.Number} \"{c.Name}\" ({c.Slot}) is now {g.Number} \"{g.Name}\" ({slot}).");
@@ -373,7 +372,7 @@ namespace SkinCopy
             try { return Skin.InGame(); } catch { return false; }
         }
 
-        static bool Loading() { var lu = _luInstance?.GetValue(null) as UnityEngine.Component; return lu != null && lu.gameObject.activeInHierarchy; }
+        static bool Loading() { var lu = _luInstance?.GetValue(null) as Component; return lu != null && lu.gameObject.activeInHierarchy; }
 
         // The installed game's version is read from BuildManager.version; null when it cannot be read.
         static FieldInfo _bmInstance, _bmVersion, _vTitle, _rmInstance, _rmLevel, _rmMainMenu, _luInstance;

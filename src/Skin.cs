@@ -143,7 +143,7 @@ namespace SkinCopy
                 // The property is looked up once on the runtime type of the first master seen,
                 // then reused.
                 _plActorNumber ??= master.GetType().GetProperty("ActorNumber");
-                return _plActorNumber != null ? System.Convert.ToInt32(_plActorNumber.GetValue(master)) : -1;
+                return _plActorNumber != null ? Convert.ToInt32(_plActorNumber.GetValue(master)) : -1;
             }
             catch { return -1; }
         }
@@ -156,7 +156,7 @@ namespace SkinCopy
                 var view = _paPhotonView?.GetValue(avatar);
                 if (view == null) return -1;
                 _pvOwnerActorNr ??= view.GetType().GetProperty("OwnerActorNr");
-                return _pvOwnerActorNr != null ? System.Convert.ToInt32(_pvOwnerActorNr.GetValue(view)) : -1;
+                return _pvOwnerActorNr != null ? Convert.ToInt32(_pvOwnerActorNr.GetValue(view)) : -1;
             }
             catch { return -1; }
         }
@@ -186,8 +186,8 @@ namespace SkinCopy
                 if (room == null) return;
                 _roomPlayerCount ??= room.GetType().GetProperty("PlayerCount");
                 _roomMaxPlayers ??= room.GetType().GetProperty("MaxPlayers");
-                if (_roomPlayerCount != null) count = System.Convert.ToInt32(_roomPlayerCount.GetValue(room));
-                if (_roomMaxPlayers != null) max = System.Convert.ToInt32(_roomMaxPlayers.GetValue(room));
+                if (_roomPlayerCount != null) count = Convert.ToInt32(_roomPlayerCount.GetValue(room));
+                if (_roomMaxPlayers != null) max = Convert.ToInt32(_roomMaxPlayers.GetValue(room));
             }
             catch { }
         }
