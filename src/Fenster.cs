@@ -799,7 +799,7 @@ namespace SkinCopy
             GUILayout.Space(6);
             GUILayout.BeginHorizontal();
             GUI.SetNextControlName(NameField);
-            _newName = GUILayout.TextField(_newName ?? "", 30, _fieldStyle, GUILayout.Height(32), GUILayout.ExpandWidth(true));
+            _newName = GUILayout.TextField(_newName ?? "", Outfits.MaxName, _fieldStyle, GUILayout.Height(32), GUILayout.ExpandWidth(true));
             var nameRect = GUILayoutUtility.GetLastRect();
             _typing = GUI.GetNameOfFocusedControl() == NameField;
             if (string.IsNullOrEmpty(_newName) && !_typing && Event.current.type == EventType.Repaint)

@@ -111,7 +111,7 @@ namespace SkinCopy
     internal static class Outfits
     {
         /// <summary>The name field's limit, and so the longest stored name.</summary>
-        private const int MaxName = 30;
+        internal const int MaxName = 30;
 
         public static readonly List<Outfit> List = new List<Outfit>();
 
